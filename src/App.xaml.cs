@@ -20,12 +20,11 @@ namespace AudioBridge
                 System.Windows.MessageBox.Show(args.ExceptionObject.ToString(),
                     "Критическая ошибка", MessageBoxButton.OK, MessageBoxImage.Error);
 
-            // The window from StartupUri may not exist yet here; when it is null no Closing
-            // handler is attached and closing the window really closes it.
-            if (MainWindow != null)
-            {
-                MainWindow.Closing += MainWindow_Closing;
-            }
+            // The window is created here, not by StartupUri, so that its Closing handler is
+            // attached and closing the window only hides it.
+            MainWindow = new MainWindow();
+            MainWindow.Closing += MainWindow_Closing;
+            MainWindow.Show();
 
             CreateTrayIcon();
         }
