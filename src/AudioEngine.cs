@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.CompilerServices;
 using System.Threading;
 using NAudio.CoreAudioApi;
 using NAudio.Wave;
@@ -83,10 +84,12 @@ namespace AudioBridge
             return result;
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void Start(MMDevice input, MMDevice outputDevice, int latencyMs, int sampleRate, bool autoSampleRate)
         {
             // Restarting always tears down the previous graph first, so Start can be called again,
-            // including from the watchdog.
+            // including from the watchdog. The methods that touch the graph hold the engine's lock, so
+            // the watchdog's restart on a pool thread never interleaves with a call from the window.
             Stop();
             // Stop leaves this set; it must be cleared before new handlers are attached or they
             // would drop every buffer.
@@ -135,9 +138,9 @@ namespace AudioBridge
             if (sourceFormat.SampleRate != actualSampleRate)
                 finalProvider = new WdlResamplingSampleProvider(finalProvider, actualSampleRate);
 
-            // Upmixing only when the device mix is stereo and the channel counts differ; other
-            // mismatches go to WasapiOut unchanged.
-            if (finalProvider.WaveFormat.Channels != outputDevice.AudioClient.MixFormat.Channels &&
+            // Upmixing only a mono source when the device mix is stereo; other mismatches go to
+            // WasapiOut unchanged.
+            if (finalProvider.WaveFormat.Channels == 1 &&
                 outputDevice.AudioClient.MixFormat.Channels == 2)
                 finalProvider = new MonoToStereoSampleProvider(finalProvider);
 
@@ -186,6 +189,7 @@ namespace AudioBridge
             IsRunning = true;
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private void WatchdogCheck(object state)
         {
             if (stopping) return;
@@ -213,6 +217,7 @@ namespace AudioBridge
             }
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void StartListen()
         {
             if (listenEnabled) return;
@@ -249,6 +254,7 @@ namespace AudioBridge
             }
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void SetOutputLatency(int latencyMs)
         {
             // Only the output is rebuilt; capture and the shared buffer keep running, so audio
@@ -263,7 +269,7 @@ namespace AudioBridge
             if (capture.WaveFormat.SampleRate != actualSampleRate)
                 finalProvider = new WdlResamplingSampleProvider(finalProvider, actualSampleRate);
 
-            if (finalProvider.WaveFormat.Channels != currentOutput.AudioClient.MixFormat.Channels &&
+            if (finalProvider.WaveFormat.Channels == 1 &&
                 currentOutput.AudioClient.MixFormat.Channels == 2)
                 finalProvider = new MonoToStereoSampleProvider(finalProvider);
 
@@ -272,6 +278,7 @@ namespace AudioBridge
             output.Play();
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void StopListen()
         {
             // Cleared first so the capture handler stops writing to the monitor buffer before it
@@ -286,6 +293,7 @@ namespace AudioBridge
             listenDevice = null;
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void SetListenVolume(float volume)
         {
             // Volume is kept within 0 to 1; the stored value also applies when monitoring starts
@@ -299,6 +307,7 @@ namespace AudioBridge
             }
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void Stop()
         {
             stopping = true;

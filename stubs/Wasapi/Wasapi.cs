@@ -28,12 +28,13 @@ namespace NAudio.CoreAudioApi
 
     public class MMDevice : IDisposable
     {
-        // The first render endpoint is the default one.
+        // The first render endpoint is the default one. Mix formats are extensible, holding float samples.
         internal static readonly MMDevice[] Endpoints =
         {
-            new MMDevice("{0.0.0.00000000}.speakers", "Speakers", DataFlow.Render, WaveFormat.CreateIeeeFloatWaveFormat(48000, 2)),
-            new MMDevice("{0.0.0.00000000}.headphones", "Headphones", DataFlow.Render, WaveFormat.CreateIeeeFloatWaveFormat(48000, 2)),
-            new MMDevice("{0.0.1.00000000}.microphone", "Microphone", DataFlow.Capture, WaveFormat.CreateIeeeFloatWaveFormat(44100, 1)),
+            new MMDevice("{0.0.0.00000000}.speakers", "Speakers", DataFlow.Render, new WaveFormatExtensible(48000, 32, 2)),
+            new MMDevice("{0.0.0.00000000}.surround", "Surround", DataFlow.Render, new WaveFormatExtensible(48000, 32, 6)),
+            new MMDevice("{0.0.0.00000000}.headphones", "Headphones", DataFlow.Render, new WaveFormatExtensible(48000, 32, 2)),
+            new MMDevice("{0.0.1.00000000}.microphone", "Microphone", DataFlow.Capture, new WaveFormatExtensible(44100, 32, 1)),
         };
 
         internal readonly List<WasapiCapture> Captures = new List<WasapiCapture>();
@@ -85,7 +86,8 @@ namespace NAudio.CoreAudioApi
         public WasapiCapture(MMDevice captureDevice)
         {
             device = captureDevice;
-            WaveFormat = captureDevice.AudioClient.MixFormat;
+            // As in NAudio, the capture reports the plain form of the extensible mix format.
+            WaveFormat = captureDevice.AudioClient.MixFormat.AsStandardWaveFormat();
         }
 
         public WaveFormat WaveFormat { get; set; }
@@ -156,10 +158,9 @@ namespace NAudio.Wave
             var samples = waveProvider.ToSampleProvider();
             if (samples.WaveFormat.SampleRate != OutputWaveFormat.SampleRate)
                 samples = new WdlResamplingSampleProvider(samples, OutputWaveFormat.SampleRate);
-            if (samples.WaveFormat.Channels == 1 && OutputWaveFormat.Channels == 2)
-                samples = new MonoToStereoSampleProvider(samples);
-            else if (samples.WaveFormat.Channels == 2 && OutputWaveFormat.Channels == 1)
-                samples = new StereoToMonoSampleProvider(samples);
+            // Mono fills every channel; a wider source keeps its first channels.
+            if (samples.WaveFormat.Channels != OutputWaveFormat.Channels)
+                samples = new MultiplexingSampleProvider(new[] { samples }, OutputWaveFormat.Channels);
             source = new VolumeSampleProvider(samples);
         }
 

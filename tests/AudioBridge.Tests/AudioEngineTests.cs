@@ -17,6 +17,7 @@ namespace AudioBridge.Tests
         private readonly List<WasapiOut> players = new List<WasapiOut>();
         private readonly MMDevice speakers;
         private readonly MMDevice headphones;
+        private readonly MMDevice surround;
         private readonly MMDevice microphone;
 
         public AudioEngineTests()
@@ -25,6 +26,7 @@ namespace AudioBridge.Tests
             {
                 speakers = enumerator.GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia);
                 headphones = enumerator.EnumerateAudioEndPoints(DataFlow.Render, DeviceState.Active).Last();
+                surround = enumerator.EnumerateAudioEndPoints(DataFlow.Render, DeviceState.Active).Single(device => device.AudioClient.MixFormat.Channels == 6);
                 microphone = enumerator.EnumerateAudioEndPoints(DataFlow.Capture, DeviceState.Active).Single();
             }
         }
@@ -82,13 +84,18 @@ namespace AudioBridge.Tests
             PlayTone(microphone, 0.25f);
             engine.Start(microphone, headphones, 50, 48000, false);
             Assert.InRange((await Hear(headphones)).Peak, 0.23f, 0.27f);
+
+            // A six-channel source is not upmixed: the stereo endpoint takes it as it is.
+            PlayTone(surround, 0.25f);
+            engine.Start(surround, headphones, 50, 48000, false);
+            Assert.InRange((await Hear(headphones)).Peak, 0.23f, 0.27f);
         }
 
         [Fact]
         public async Task OutputLatency_ChangedWhileRunning_KeepsPlaying()
         {
-            PlayTone(speakers, 0.25f);
-            engine.Start(speakers, headphones, 100, 48000, true);
+            PlayTone(surround, 0.25f);
+            engine.Start(surround, headphones, 100, 48000, true);
             engine.SetOutputLatency(20);
             Assert.True(engine.IsRunning);
             Assert.InRange((await Hear(headphones)).Peak, 0.23f, 0.27f);
