@@ -175,13 +175,13 @@ namespace AudioBridge
 
             meterTimer = new Timer(_ =>
             {
-                float input1, output1;
-                lock (levelLock) input1 = lastLevel;
+                float inputLevel, outputLevel;
+                lock (levelLock) inputLevel = lastLevel;
                 // The 0.6 exponent lifts quiet levels on the meter, for example 0.1 shows as about
                 // 0.25. Both callbacks run on a thread-pool thread, not the UI thread.
-                OnLevel?.Invoke((float)Math.Pow(input1, 0.6));
-                lock (outLevelLock) output1 = lastOutLevel;
-                OnOutLevel?.Invoke((float)Math.Pow(output1, 0.6));
+                OnLevel?.Invoke((float)Math.Pow(inputLevel, 0.6));
+                lock (outLevelLock) outputLevel = lastOutLevel;
+                OnOutLevel?.Invoke((float)Math.Pow(outputLevel, 0.6));
             }, null, 0, 30);
 
             // First check after one second, then every 500 ms.
