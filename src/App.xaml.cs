@@ -31,25 +31,25 @@ namespace AudioBridge
 
         private void CreateTrayIcon()
         {
-            Icon iconFromFile = null;
+            Icon icon = null;
             using (Stream stream = Assembly.GetExecutingAssembly()
                 .GetManifestResourceStream("AudioBridge.icon.ico"))
             {
                 if (stream != null)
                 {
-                    iconFromFile = new Icon(stream);
+                    icon = new Icon(stream);
                 }
                 else
                 {
                     // Falls back to the stock application icon when the embedded resource is
                     // missing, so the tray icon never lacks an image.
-                    iconFromFile = SystemIcons.Application;
+                    icon = SystemIcons.Application;
                 }
             }
 
             trayIcon = new NotifyIcon
             {
-                Icon = iconFromFile,
+                Icon = icon,
                 Text = "AudioBridge",
                 Visible = true
             };
